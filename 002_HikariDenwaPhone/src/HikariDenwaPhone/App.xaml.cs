@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace HikariDenwaPhone;
+
+public partial class App : Application
+{
+}
