@@ -45,7 +45,7 @@ public partial class MainWindow : Window
             _call = state;
             // The tone plays once now, and the timer repeats it every 3 seconds. Any other state,
             // including Answering, silences it.
-            if (state == PhoneCallState.Inbound)
+            if (state == PhoneCallState.Incoming)
             {
                 _ringTimer.Start();
                 SystemSounds.Exclamation.Play();
@@ -336,7 +336,7 @@ public partial class MainWindow : Window
         var digit = ((System.Windows.Controls.Button)sender).Content.ToString()![0];
         // During a call the key sends a tone. Otherwise it edits the number only while idle and
         // below MaxLength, which is 32 in the XAML.
-        if (_call == PhoneCallState.Connected)
+        if (_call == PhoneCallState.InCall)
         {
             try
             {
@@ -393,7 +393,7 @@ public partial class MainWindow : Window
     {
         RegistrationText.Text = _registration switch
         {
-            RegistrationState.Connecting => "登録中",
+            RegistrationState.Registering => "登録中",
             RegistrationState.Registered => "接続済み",
             RegistrationState.Failed => "登録失敗",
             RegistrationState.Disconnecting => "接続解除中",
@@ -401,14 +401,14 @@ public partial class MainWindow : Window
         };
         var registered = _registration == RegistrationState.Registered;
         // Failed counts as disconnected so the user can edit the settings and connect again.
-        var disconnected = _registration is RegistrationState.Idle or RegistrationState.Failed;
+        var disconnected = _registration is RegistrationState.Disconnected or RegistrationState.Failed;
         ConnectButton.IsEnabled = disconnected && !_connecting && !_closing;
         DisconnectButton.IsEnabled = !disconnected && !_closing;
         SettingsGrid.IsEnabled = disconnected && !_connecting;
         SaveButton.IsEnabled = disconnected && !_connecting;
         ConnectionHint.Text = registered
             ? "内線 " + ExtensionBox.Text + " ・ 主装置 " + ServerBox.Text
-            : _registration == RegistrationState.Connecting
+            : _registration == RegistrationState.Registering
                 ? "主装置からの応答を待っています。"
                 : _registration == RegistrationState.Failed
                     ? "設定と主装置の稼働状態を確認してください。"
@@ -416,28 +416,28 @@ public partial class MainWindow : Window
 
         CallStateText.Text = _call switch
         {
-            PhoneCallState.Outbound => "発信中",
+            PhoneCallState.Dialing => "発信中",
             PhoneCallState.Ringing => "呼び出し中",
-            PhoneCallState.Inbound => "着信中",
+            PhoneCallState.Incoming => "着信中",
             PhoneCallState.Answering => "応答中",
-            PhoneCallState.Connected => "通話中",
-            PhoneCallState.Hangup => "終了中",
+            PhoneCallState.InCall => "通話中",
+            PhoneCallState.Ending => "終了中",
             _ => "待機中"
         };
-        var regState = _registration switch { RegistrationState.Registered => StatusState.Ok, RegistrationState.Failed => StatusState.Error, RegistrationState.Connecting or RegistrationState.Disconnecting => StatusState.Info, _ => StatusState.Idle };
+        var regState = _registration switch { RegistrationState.Registered => StatusState.Ok, RegistrationState.Failed => StatusState.Error, RegistrationState.Registering or RegistrationState.Disconnecting => StatusState.Info, _ => StatusState.Idle };
         StatusProps.SetState(RegistrationBanner, regState);
         StatusProps.SetState(RegistrationLamp, regState);
         StatusProps.SetState(RegistrationText, regState);
-        var callState = _call switch { PhoneCallState.Inbound => StatusState.Ringing, PhoneCallState.Connected => StatusState.Talking, PhoneCallState.Idle => StatusState.Idle, _ => StatusState.Info };
+        var callState = _call switch { PhoneCallState.Incoming => StatusState.Ringing, PhoneCallState.InCall => StatusState.Talking, PhoneCallState.Idle => StatusState.Idle, _ => StatusState.Info };
         StatusProps.SetState(CallBanner, callState);
         StatusProps.SetState(CallLamp, callState);
         StatusProps.SetState(CallStateText, callState);
         CallButton.IsEnabled = registered && _call == PhoneCallState.Idle && !_closing;
-        AnswerButton.IsEnabled = _call == PhoneCallState.Inbound && !_closing;
-        RejectButton.IsEnabled = _call == PhoneCallState.Inbound && !_closing;
-        // Inbound is absent because an incoming call is ended with Reject. Hangup is absent so the
+        AnswerButton.IsEnabled = _call == PhoneCallState.Incoming && !_closing;
+        RejectButton.IsEnabled = _call == PhoneCallState.Incoming && !_closing;
+        // Incoming is absent because an incoming call is ended with Reject. Ending is absent so the
         // hang-up cannot be sent twice.
-        HangupButton.IsEnabled = _call is PhoneCallState.Outbound or PhoneCallState.Ringing or PhoneCallState.Answering or PhoneCallState.Connected;
+        HangupButton.IsEnabled = _call is PhoneCallState.Dialing or PhoneCallState.Ringing or PhoneCallState.Answering or PhoneCallState.InCall;
         DestinationBox.IsReadOnly = _call != PhoneCallState.Idle;
     }
 
