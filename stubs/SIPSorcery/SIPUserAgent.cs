@@ -233,7 +233,7 @@ public sealed class SIPUserAgent : IDisposable
         {
             case "ACK":
                 break;
-            case "INVITE" when !inDialog && _isExclusive:
+            case "INVITE" when _isExclusive:
                 OnIncomingCall?.Invoke(this, request);
                 break;
             case "CANCEL" when _ringing is { } uas && request.CallId == uas.Request.CallId:
