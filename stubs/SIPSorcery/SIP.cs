@@ -241,6 +241,7 @@ public sealed class SIPUDPChannel
 public sealed class SIPTransport
 {
     private readonly ConcurrentDictionary<string, (TaskCompletionSource<SIPResponse> Final, Action<SIPResponse>? Provisional)> _transactions = new();
+    private readonly ConcurrentDictionary<string, SIPResponse?> _answered = new();
     private SIPUDPChannel? _channel;
 
     /// <summary>Each agent on this transport sees every request and takes its own.</summary>
@@ -253,7 +254,20 @@ public sealed class SIPTransport
         _channel = channel;
         _ = channel.ReceiveAsync(message =>
         {
-            if (message is SIPRequest request) RequestReceived?.Invoke(request);
+            if (message is SIPRequest { Method: "ACK" } ack) RequestReceived?.Invoke(ack);
+            else if (message is SIPRequest request)
+            {
+                // A request sent again, as the PBX does when no answer came soon enough, gets its last
+                // response again and is not handed on as a new one (RFC 3261 17.2).
+                var key = request.TransactionKey;
+                if (!_answered.TryAdd(key, null))
+                {
+                    if (_answered.TryGetValue(key, out var last) && last is not null) Send(last.RemoteSIPEndPoint!, last);
+                    return;
+                }
+                _ = Task.Delay(TimeSpan.FromSeconds(32)).ContinueWith(_ => _answered.TryRemove(key, out var _), TaskScheduler.Default);
+                RequestReceived?.Invoke(request);
+            }
             // A response that matches no waiting transaction, such as the 200 to a CANCEL, is dropped.
             else if (message is SIPResponse response && _transactions.TryGetValue(response.TransactionKey, out var transaction))
             {
@@ -282,6 +296,7 @@ public sealed class SIPTransport
 
     public Task SendResponseAsync(SIPResponse response)
     {
+        if (_answered.ContainsKey(response.TransactionKey)) _answered[response.TransactionKey] = response;
         Send(response.RemoteSIPEndPoint!, response);
         return Task.CompletedTask;
     }
