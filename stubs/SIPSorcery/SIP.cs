@@ -29,13 +29,9 @@ public enum SIPResponseStatusCodesEnum
 
 public sealed class SIPEndPoint
 {
-    public SIPEndPoint(SIPProtocolsEnum protocol, IPEndPoint endPoint)
-    {
-        Protocol = protocol;
-        EndPoint = endPoint;
-    }
+    /// <param name="protocol">UDP, the only one here.</param>
+    public SIPEndPoint(SIPProtocolsEnum protocol, IPEndPoint endPoint) => EndPoint = endPoint;
 
-    public SIPProtocolsEnum Protocol { get; }
     internal IPEndPoint EndPoint { get; }
     public IPAddress Address => EndPoint.Address;
     public int Port => EndPoint.Port;
