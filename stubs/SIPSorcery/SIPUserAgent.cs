@@ -135,11 +135,7 @@ public sealed class SIPUserAgent : IDisposable
             if (response.Status >= 300)
             {
                 // A final failure is acknowledged in the INVITE's own transaction, through the PBX.
-                var ack = new SIPRequest("ACK", dst);
-                ack.Header.CopyFrom(invite.Header, "Via", "Max-Forwards", "From", "Call-ID");
-                ack.Header.Add("To", response.Header["To"]!);
-                ack.Header.Add("CSeq", $"{cseq} ACK");
-                _transport.Send(_outboundProxy, ack);
+                _transport.Send(_outboundProxy, InTransaction(invite, "ACK", response.Header["To"]!));
                 if (response.Status is 401 or 407 && challenge is null)
                 {
                     challenge = response;
@@ -166,11 +162,17 @@ public sealed class SIPUserAgent : IDisposable
     /// <summary>Cancels the outgoing INVITE in progress; its 487 then ends the call.</summary>
     public void Cancel()
     {
-        if (_invite is not { } invite) return;
-        var cancel = new SIPRequest("CANCEL", invite.URI);
-        cancel.Header.CopyFrom(invite.Header, "Via", "Max-Forwards", "From", "To", "Call-ID");
-        cancel.Header.Add("CSeq", $"{invite.CSeq} CANCEL");
-        _transport.Send(_outboundProxy, cancel);
+        if (_invite is { } invite) _transport.Send(_outboundProxy, InTransaction(invite, "CANCEL", invite.Header["To"]!));
+    }
+
+    /// <summary>An ACK or CANCEL for an INVITE, which shares its Via branch, From, Call-ID and CSeq number.</summary>
+    private static SIPRequest InTransaction(SIPRequest invite, string method, string to)
+    {
+        var request = new SIPRequest(method, invite.URI);
+        request.Header.CopyFrom(invite.Header, "Via", "Max-Forwards", "From", "Call-ID");
+        request.Header.Add("To", to);
+        request.Header.Add("CSeq", $"{invite.CSeq} {method}");
+        return request;
     }
 
     public void Hangup()
