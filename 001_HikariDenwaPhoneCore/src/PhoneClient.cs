@@ -125,8 +125,9 @@ public sealed class PhoneClient : IAsyncDisposable
             agent.ClientCallRinging += (_, _) =>
             {
                 // Only Dialing moves to Ringing, so a late ringing response cannot revive a call
-                // already Ending or Idle.
-                if (generation == _generation && CallState == PhoneCallState.Dialing) SetCall(PhoneCallState.Ringing);
+                // already Ending or Idle. Checked and set under the lock, so a hang-up on another
+                // thread cannot fall between the two.
+                lock (_gate) { if (generation == _generation && CallState == PhoneCallState.Dialing) SetCall(PhoneCallState.Ringing); }
             };
             agent.ClientCallFailed += (_, _, _) =>
             {
