@@ -559,8 +559,7 @@ public sealed class PhoneClient : IAsyncDisposable
         if (string.IsNullOrEmpty(value)) return "番号非通知";
         // Control characters are removed before the 64-character cap. For example, "12\r\n34"
         // becomes "1234".
-        var safe = new string(value.Where(c => !char.IsControl(c)).Take(64).ToArray());
-        return safe;
+        return new string(value.Where(c => !char.IsControl(c)).Take(64).ToArray());
     }
 
     // A faulting subscriber must not corrupt SIP dialog/registration state

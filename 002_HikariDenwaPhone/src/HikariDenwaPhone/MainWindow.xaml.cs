@@ -222,7 +222,7 @@ public partial class MainWindow : Window
                 AudioSource = audio,
                 AudioSink = audio
             },
-            BindAddress = System.Net.IPAddress.Parse(options.LocalAddress)
+            BindAddress = IPAddress.Parse(options.LocalAddress)
         });
     }
 
